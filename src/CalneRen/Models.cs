@@ -39,6 +39,10 @@ public sealed class NewsItem
     public string Date { get; set; } = string.Empty;
 }
 
+public sealed record UpdateProgress(int Percent, string Message, string? CurrentFile);
+
+public sealed record UpdateResult(int TotalFiles, int UpdatedFiles, long DownloadedBytes);
+
 public sealed class ProcessGuard
 {
     private readonly HashSet<string> _blocked;

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CalneRen;
+
+public partial class App : Application
+{
+}
