@@ -156,7 +156,7 @@ public partial class MainWindow : Window
     {
         if (_busy || IsGameRunning()) return;
 
-        Log("Reparación solicitada: validaciÃ³n SHA-256 completa.");
+        Log("Reparación solicitada: validación SHA-256 completa.");
 
         try
         {

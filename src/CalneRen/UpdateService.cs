@@ -10,7 +10,7 @@ public sealed class UpdateService : IDisposable
 {
     public const string BaseUrl = "https://updates.example/";
 
-    private readonly HttpClient _http = new() { BaseAddress = new Uri(BaseUrl), Timeout = TimeSpan.FromMinutes(30) };
+    private readonly HttpClient _http = new() { BaseAddress = new Uri(Environment.GetEnvironmentVariable("DMU97K_UPDATE_URL") ?? BaseUrl), Timeout = TimeSpan.FromMinutes(30) };
     private readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
 
     public Task<RemoteConfig> GetConfigAsync(CancellationToken ct = default) => GetJsonAsync<RemoteConfig>("config.json", ct);
