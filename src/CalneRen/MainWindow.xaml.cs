@@ -62,6 +62,7 @@ public partial class MainWindow : Window
             Log("Conexión HTTPS al updater...");
             _config = await _updates.GetConfigAsync(_appCts.Token);
             _manifest = await _updates.GetManifestAsync(_appCts.Token);
+            foreach (var item in await _updates.GetNewsAsync(_appCts.Token)) _news.Add(item);
 
             HeaderStatusText.Text = "Updater conectado";
             AvailableVersionText.Text = _manifest.Version;

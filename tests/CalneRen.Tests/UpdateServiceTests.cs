@@ -33,6 +33,16 @@ public class UpdateServiceTests
     }
 
     [Fact]
+    public async Task NewsAreReadFromTheServerInOrder()
+    {
+        using var updates = StubServer.Connect();
+
+        var news = await updates.GetNewsAsync();
+
+        Assert.Equal(new[] { "Servidor abierto", "Evento de fin de semana", "Mantenimiento" }, news.Select(n => n.Title));
+    }
+
+    [Fact]
     public async Task UpdateDownloadsEveryFileOnceThenNothing()
     {
         using var updates = StubServer.Connect();
