@@ -97,11 +97,11 @@ public sealed class ProcessGuard
 
     private static string Normalize(string name)
     {
-        var x = name.Trim();
-        if (x.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-            x = x[..^4];
+        var normalized = name.Trim();
+        if (normalized.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            normalized = normalized[..^4];
 
-        return x.ToLowerInvariant();
+        return normalized.ToLowerInvariant();
     }
 
     public static void TryKill(Process process)
